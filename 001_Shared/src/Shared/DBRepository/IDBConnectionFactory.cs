@@ -1,0 +1,9 @@
+using System.Data.SqlClient;
+
+namespace Fennotra.WebserverSetup.Shared.DBRepository
+{
+    public interface IDBConnectionFactory
+    {
+        SqlConnection GetSqlConnection();
+    }
+}

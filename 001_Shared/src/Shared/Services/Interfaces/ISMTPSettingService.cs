@@ -1,0 +1,9 @@
+using Fennotra.WebserverSetup.Shared.Models;
+
+namespace Fennotra.WebserverSetup.Shared.Services.Interfaces
+{
+    public interface ISMTPSettingService
+    {
+        SMTPSetting GetSMTPSetting();
+    }
+}
