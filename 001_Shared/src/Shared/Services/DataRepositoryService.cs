@@ -3,8 +3,6 @@ using Fennotra.WebserverSetup.Shared.Helper;
 using Fennotra.WebserverSetup.Shared.Models;
 using Fennotra.WebserverSetup.Shared.Services.Interfaces;
 using Fennotra.WebserverSetup.Shared.Services.Log;
-using Fennotra.WebserverSetup.Shared.Services.Native;
-using Fennotra.WebserverSetup.Shared.Services.Options;
 using System;
 using System.Collections;
 using System.Collections.Generic;

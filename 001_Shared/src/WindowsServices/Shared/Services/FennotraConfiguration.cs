@@ -20,14 +20,14 @@ namespace Fennotra.WebserverSetup.Shared.Services
         {
             get
             {
-                return this["DBUserName"];
+                return this["DBServer"];
             }
         }
         public string DBName
         {
             get
             {
-                return this["DBPassword"];
+                return this["DBName"];
             }
         }  
         public string DBUserName

@@ -537,9 +537,9 @@ namespace Fennotra.WebserverSetup.Shared.Services
             var result = hostRepoService.DownloadRepoFiles(tmpDir, "WS", updateList);
             if (result == false) return false;
 
-            string utilsTmpDir = hostZipService.ExtractZipFiles(tmpDir, _hostingSystem.PathCombine(updateDir, "7zDec.exe"), "Utils.7z", beforeProgressCallback, afterProgressCallback);
+            bool utilsTmpDir = hostZipService.ExtractZipFiles(tmpDir, _hostingSystem.PathCombine(updateDir, "7zDec.exe"), "Utils.7z", beforeProgressCallback, afterProgressCallback);
 
-            string commonTmpDir = hostZipService.ExtractZipFiles(tmpDir, _hostingSystem.PathCombine(updateDir, "7zDec.exe"), "Common.7z", beforeProgressCallback, afterProgressCallback);
+            bool commonTmpDir = hostZipService.ExtractZipFiles(tmpDir, _hostingSystem.PathCombine(updateDir, "7zDec.exe"), "Common.7z", beforeProgressCallback, afterProgressCallback);
             MovePackagesFromTempToApplicationFolder(tmpDir, updateDir, beforeProgressCallback, out packageName);
 
             return true;

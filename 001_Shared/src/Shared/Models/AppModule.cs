@@ -1,0 +1,8 @@
+namespace Fennotra.WebserverSetup.Shared.Models
+{
+    public class AppModule
+    {
+        public string Name { get; set; }
+        public string Version { get; set; }
+    }
+}
