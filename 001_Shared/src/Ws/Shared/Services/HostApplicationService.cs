@@ -410,7 +410,7 @@ namespace Fennotra.WebserverSetup.Shared.Services
 
                             folderName = folderName.Equals("WS") ? "WebServer" : folderName;
 
-                            var tmpFolder = Path.Combine(tmpDir, "packages", folderName);
+                            var tmpFolder = Path.Combine(tmpDir, VariableName.PACKAGE_FOLDER, folderName);
 
                             hostZipService.ExtractZipFiles(tmpDir, _hostingSystem.PathCombine(updateDir, "7zDec.exe"), folderName + ".7z", beforeProgressCallback, afterProgressCallback);
 
