@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
+using System.Linq;
 
 namespace Fennotra.WebserverSetup.Shared.DBRepository
 {
@@ -36,6 +37,14 @@ namespace Fennotra.WebserverSetup.Shared.DBRepository
                         CommandText = sql
                     })
                     {
+                        if (spparameters != null && spparameters.Any())
+                        {
+                            foreach (var dmParameter in spparameters)
+                            {
+                                cmd.Parameters.AddWithValue(dmParameter.ParamName, dmParameter.Value);
+                            }
+                        }
+
                         try
                         {
                             cmd.CommandTimeout = 3600;

@@ -589,11 +589,11 @@ ELSE
                     }
 
                     int returnValue = _wSDBRepositoryHandler.ExecuteNonQuery(query, CommandType.Text, spParams.ToArray());
-                    return returnValue > 1;
+                    return returnValue > 0;
                 }
 
                 int returnValue1 = _wSDBRepositoryHandler.ExecuteNonQuery(query, CommandType.Text);
-                return returnValue1 > 1;
+                return returnValue1 > 0;
             }
             catch (Exception ex)
             {
