@@ -170,7 +170,7 @@ namespace Fennotra.WebserverSetup.Shared.Tests
         [Fact]
         public void WebServerStatusNamesTheCertificateAndTheFileVersions()
         {
-            _folders.AddCertificate("status.fennotra.local");
+            _folders.AddCertificate("status", out var commonName);
             var appDir = Path.Combine(_folders.Root, "updater");
             Directory.CreateDirectory(appDir);
             var testAssemblyFolder = AppDomain.CurrentDomain.BaseDirectory;
@@ -179,9 +179,9 @@ namespace Fennotra.WebserverSetup.Shared.Tests
             File.Copy(Path.Combine(testAssemblyFolder, "Fennotra.WebserverSetup.Shared.dll"),
                 Path.Combine(_folders.Applications, "FennotraWebServerProxy", "FennotraWebServer.dll"));
 
-            var status = _service.GetWebServerStatus(appDir, "status.fennotra.local");
+            var status = _service.GetWebServerStatus(appDir, commonName);
 
-            Assert.Equal("status.fennotra.local", status.CertificateStatus.Name);
+            Assert.Equal(commonName, status.CertificateStatus.Name);
             Assert.Equal(DateTime.Now.AddDays(30).Date, DateTime.Parse(status.CertificateStatus.ExpDateTime).Date);
             Assert.Equal(new[] { "Update.exe", "FennotraWebServer.dll" }, status.ServerApps.Select(t => t.Name).ToArray());
             Assert.All(status.ServerApps, t => Assert.Equal("1.0.0.0", t.Version));

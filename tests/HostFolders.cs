@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Security.Cryptography.X509Certificates;
 using Xunit;
 
 namespace Fennotra.WebserverSetup.Shared.Tests
@@ -43,9 +44,10 @@ namespace Fennotra.WebserverSetup.Shared.Tests
             }
         }
 
-        /// <summary>Adds a new self-signed certificate to the LocalMachine My store with Mono's certmgr.</summary>
-        public string AddCertificate(string commonName)
+        /// <summary>Adds a new self-signed certificate, named once for this run, to the LocalMachine My store with Mono's certmgr.</summary>
+        public X509Certificate2 AddCertificate(string name, out string commonName)
         {
+            commonName = $"{name}-{Guid.NewGuid():N}.fennotra.local";
             var cer = Path.Combine(Root, commonName + ".cer");
             Run("openssl", $"req -x509 -newkey rsa:2048 -nodes -days 30 -subj /CN={commonName} -keyout \"{cer}.key\" -outform DER -out \"{cer}\"");
             Run("certmgr", $"-add -c -m My \"{cer}\"");
@@ -55,7 +57,7 @@ namespace Fennotra.WebserverSetup.Shared.Tests
             {
                 Run("ln", "-s My MY", stores);
             }
-            return cer;
+            return new X509Certificate2(cer);
         }
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.IO;
-using System.Security.Cryptography.X509Certificates;
 using Fennotra.WebserverSetup.Shared.Services;
 using Fennotra.WebserverSetup.Shared.Services.Log;
 using Xunit;
@@ -25,8 +24,8 @@ namespace Fennotra.WebserverSetup.Shared.Tests
         [Fact]
         public void ConfigureReservesTheUrlsAndBindsTheCertificate()
         {
-            var thumbprint = new X509Certificate2(_folders.AddCertificate("urlacl.fennotra.local")).Thumbprint;
-            var srvData = new Hashtable { ["HttpPort"] = "8080", ["HTTPSPort"] = "8443", ["Certificate"] = " urlacl.fennotra.local" };
+            var thumbprint = _folders.AddCertificate("urlacl", out var commonName).Thumbprint;
+            var srvData = new Hashtable { ["HttpPort"] = "8080", ["HTTPSPort"] = "8443", ["Certificate"] = " " + commonName };
 
             _configurator.Configure(srvData, () => { });
 

@@ -144,56 +144,20 @@ class Reader:
             data += self.take(size)
 
     def value(self):
-        """One RPC parameter's TYPE_INFO and value."""
+        """One RPC parameter's TYPE_INFO and value: the project sends strings, as nvarchar (or varchar)."""
         kind = self.unpack("<B")
-        fixed = {0x30: "<B", 0x32: "<B", 0x34: "<h", 0x38: "<i", 0x7F: "<q", 0x3B: "<f", 0x3E: "<d"}
-        if kind in fixed:
-            return self.unpack(fixed[kind])
-        if kind == 0x1F:
+        if kind not in (0xE7, 0xEF, 0xA7, 0xAF):
+            raise tsql.SqlError(8009, "The incoming TDS RPC protocol stream is incorrect: type 0x%02X." % kind)
+        maxlen = self.unpack("<H")
+        self.take(5)
+        if maxlen == 0xFFFF:
+            raw = self.plp()
+        else:
+            size = self.unpack("<H")
+            raw = None if size == 0xFFFF else self.take(size)
+        if raw is None:
             return None
-        if kind in (0x26, 0x68, 0x6D, 0x24, 0x6E, 0x6F):
-            self.take(1)
-            size = self.unpack("<B")
-            if size == 0:
-                return None
-            raw = self.take(size)
-            if kind == 0x26:
-                return int.from_bytes(raw, "little", signed=True)
-            if kind == 0x68:
-                return raw[0] != 0
-            if kind == 0x6D:
-                return struct.unpack("<d" if size == 8 else "<f", raw)[0]
-            return raw.hex()
-        if kind in (0x6A, 0x6C):
-            self.take(3)
-            size = self.unpack("<B")
-            if size == 0:
-                return None
-            raw = self.take(size)
-            scale_value = int.from_bytes(raw[1:], "little")
-            return scale_value if raw[0] else -scale_value
-        if kind in (0xE7, 0xEF, 0xA7, 0xAF, 0xA5, 0xAD):
-            maxlen = self.unpack("<H")
-            if kind in (0xE7, 0xEF, 0xA7, 0xAF):
-                self.take(5)
-            if maxlen == 0xFFFF:
-                raw = self.plp()
-            else:
-                size = self.unpack("<H")
-                raw = None if size == 0xFFFF else self.take(size)
-            if raw is None:
-                return None
-            if kind in (0xE7, 0xEF):
-                return raw.decode("utf-16-le")
-            if kind in (0xA7, 0xAF):
-                return raw.decode("cp1252")
-            return raw.hex()
-        if kind in (0x28, 0x29, 0x2A, 0x2B):
-            if kind != 0x28:
-                self.take(1)
-            size = self.unpack("<B")
-            return self.take(size).hex() if size else None
-        raise tsql.SqlError(8009, "The incoming TDS RPC protocol stream is incorrect: type 0x%02X." % kind)
+        return raw.decode("utf-16-le" if kind in (0xE7, 0xEF) else "cp1252")
 
 
 def parse_login(data):
@@ -308,12 +272,11 @@ class Handler(socketserver.BaseRequestHandler):
                 results = tsql.Results()
                 results.events.append(("error", e))
                 return response(results, True)
-            if name.lower().split(".")[-1].strip("[]") == "sp_executesql":
-                sql = params[0][1] if params else ""
-                variables = {n: v for n, v in params[2:]}
-                return response(session.run_batch(sql, variables), True)
-            call = "EXEC %s %s" % (name, ", ".join("%s = @p%d" % (n, i) for i, (n, _) in enumerate(params)))
-            return response(session.run_batch(call, {"@p%d" % i: v for i, (_, v) in enumerate(params)}), True)
+            if name.lower() != "sp_executesql" or not params:
+                results = tsql.Results()
+                results.events.append(("error", tsql.SqlError(2812, "Could not find stored procedure '%s'." % name)))
+                return response(results, True)
+            return response(session.run_batch(params[0][1] or "", dict(params[2:])), True)
         results = tsql.Results()
         return response(results, False)
 

@@ -1,7 +1,6 @@
 """The T-SQL part of the Microsoft SQL Server stand-in (see sqlserver.py): a small interpreter for the statements that
 the project and its scripts send, run against the server's own state (databases, logins, users, roles, grants, tables
 with their rows, procedures). Python 3 standard library only."""
-import datetime
 import os
 import re
 import shlex
@@ -13,7 +12,7 @@ KEYWORDS = set("""ADD ALTER AND AS ASC BEGIN BETWEEN BY CASE CLOSE COMMIT CREATE
 DESC DISTINCT DROP ELSE END EXEC EXECUTE EXISTS FETCH FOR FROM GO GRANT GROUP HAVING IF IN INNER INSERT INTO IS JOIN
 LEFT LIKE NOT NULL ON OPEN OR ORDER PRINT PROC PROCEDURE RECONFIGURE RETURN ROLLBACK SELECT SET TABLE THEN TO TOP
 TRAN TRANSACTION UNION UPDATE USE VALUES WHEN WHERE WHILE WITH""".split())
-AGGREGATES = {"COUNT", "MAX", "MIN", "SUM"}
+AGGREGATES = {"COUNT", "MAX"}
 
 
 class SqlError(Exception):
@@ -213,11 +212,11 @@ class Parser:
             return ("alter_login", login, self.with_options())
         if t.is_kw("DROP"):
             self.next()
-            kind = self.next().value.upper()
+            self.expect("TABLE")
             if self.accept("IF"):
                 self.expect("EXISTS")
-                return ("drop", kind, self.dotted(), True)
-            return ("drop", kind, self.dotted(), False)
+                return ("drop", self.dotted(), True)
+            return ("drop", self.dotted(), False)
         if t.is_kw("GRANT"):
             return self.grant()
         if t.is_kw("EXEC", "EXECUTE"):
@@ -226,11 +225,7 @@ class Parser:
                 e = self.expr()
                 self.expect_op(")")
                 return ("exec_string", e)
-            ret = None
-            if self.tok.kind == "var" and self.peek().kind == "op" and self.peek().value == "=":
-                ret = self.next().value
-                self.next()
-            return ("exec", self.dotted(), self.exec_args(), ret)
+            return ("exec", self.dotted(), self.exec_args())
         if t.is_kw("USE"):
             self.next()
             return ("use", self.name())
@@ -253,12 +248,6 @@ class Parser:
             if self.accept("WITH"):
                 self.name()
             return ("noop",)
-        if t.is_kw("PRINT"):
-            self.next()
-            return ("print", self.expr())
-        if t.is_kw("RETURN"):
-            self.next()
-            return ("return",)
         raise self.error()
 
     def dotted_or_var(self):
@@ -323,18 +312,13 @@ class Parser:
             else:
                 col = self.name()
                 typ = self.type_name()
-                default = None
                 while not (self.tok.kind == "op" and self.tok.value in (",", ")")):
-                    if self.accept("DEFAULT"):
-                        default = self.primary()
-                    elif self.tok.is_kw("IDENTITY") or (self.tok.kind == "op" and self.tok.value == "("):
-                        self.next()
-                        if self.accept_op("("):
-                            while not self.accept_op(")"):
-                                self.next()
+                    if self.accept_op("("):
+                        while not self.accept_op(")"):
+                            self.next()
                     else:
                         self.next()
-                cols.append((col, typ, default))
+                cols.append((col, typ))
             if self.accept_op(")"):
                 return cols
             self.expect_op(",")
@@ -384,9 +368,7 @@ class Parser:
             while self.tok.kind == "var":
                 var = self.next().value
                 self.accept("AS")
-                typ = self.type_name()
-                default = self.expr() if self.accept_op("=") else None
-                params.append((var, typ, default))
+                params.append((var, self.type_name()))
                 if not self.accept_op(","):
                     break
             if paren:
@@ -441,11 +423,7 @@ class Parser:
             return ("insert", target, cols, ("values", rows))
         if self.accept("EXEC", "EXECUTE"):
             return ("insert", target, cols, ("exec", self.dotted(), self.exec_args()))
-        paren = self.accept_op("(")
-        sel = self.select()
-        if paren:
-            self.expect_op(")")
-        return ("insert", target, cols, ("select", sel))
+        return ("insert", target, cols, ("select", self.select()))
 
     def select(self):
         self.expect("SELECT")
@@ -485,13 +463,12 @@ class Parser:
             while True:
                 if self.accept_op(","):
                     sources.append(("from", self.source(), None))
-                elif self.tok.is_kw("INNER", "JOIN", "LEFT"):
-                    left = bool(self.accept("LEFT"))
-                    self.accept("INNER", "OUTER")
+                elif self.tok.is_kw("INNER", "JOIN"):
+                    self.accept("INNER")
                     self.expect("JOIN")
                     src = self.source()
                     self.expect("ON")
-                    sources.append(("left" if left else "join", src, self.expr()))
+                    sources.append(("join", src, self.expr()))
                 else:
                     break
         if self.accept("WHERE"):
@@ -508,16 +485,11 @@ class Parser:
         return ("select", distinct, top, items, sources, where, order)
 
     def source(self):
-        if self.accept_op("("):
-            sel = self.select()
-            self.expect_op(")")
-            name = ("subquery", sel)
-        else:
-            name = self.dotted_or_var()
+        name = self.dotted_or_var()
         alias = None
         if self.accept("AS"):
             alias = self.name()
-        elif self.tok.kind == "id" and (self.tok.quoted or self.tok.value.upper() not in KEYWORDS | {"CROSS", "OUTER"}):
+        elif self.tok.kind == "id" and (self.tok.quoted or self.tok.value.upper() not in KEYWORDS):
             alias = self.name()
         return (name, alias)
 
@@ -555,18 +527,11 @@ class Parser:
             e = ("like", left, self.additive())
         elif self.accept("IN"):
             self.expect_op("(")
-            if self.tok.is_kw("SELECT"):
-                e = ("in_select", left, self.select())
-            else:
-                values = [self.expr()]
-                while self.accept_op(","):
-                    values.append(self.expr())
-                e = ("in", left, values)
+            values = [self.expr()]
+            while self.accept_op(","):
+                values.append(self.expr())
+            e = ("in", left, values)
             self.expect_op(")")
-        elif self.accept("BETWEEN"):
-            low = self.additive()
-            self.expect("AND")
-            e = ("between", left, low, self.additive())
         elif self.accept("IS"):
             neg = bool(self.accept("NOT"))
             self.expect("NULL")
@@ -632,24 +597,10 @@ class Parser:
             if self.peek().kind == "op" and self.peek().value == "(" and not t.quoted:
                 fname = self.next().value.upper()
                 self.next()
-                if fname in ("CAST", "CONVERT"):
-                    if fname == "CAST":
-                        e = self.expr()
-                        self.expect("AS")
-                        typ = self.type_name()
-                    else:
-                        typ = self.type_name()
-                        self.expect_op(",")
-                        e = self.expr()
-                        while self.accept_op(","):
-                            self.expr()
-                    self.expect_op(")")
-                    return ("cast", e, typ)
                 args = []
                 if self.accept_op("*"):
                     args.append(("star",))
                 elif not (self.tok.kind == "op" and self.tok.value == ")"):
-                    self.accept("DISTINCT")
                     args.append(self.expr())
                     while self.accept_op(","):
                         args.append(self.expr())
@@ -663,8 +614,7 @@ class Parser:
 class Table:
     def __init__(self, name, columns):
         self.name = name
-        self.columns = [(c[0], c[1]) for c in columns]
-        self.defaults = [c[2] if len(c) > 2 else None for c in columns]
+        self.columns = columns
         self.rows = []
 
 
@@ -707,7 +657,6 @@ class Server:
                                        "default_db": "master"}}
         self.databases = {}
         self.global_temp = {}
-        self.config = {}
         for name in SYSTEM_DATABASES + list(databases):
             self.create_database(name)
 
@@ -802,21 +751,7 @@ def compare(a, b):
 
 
 def like(value, pattern):
-    regex = ""
-    i = 0
-    while i < len(pattern):
-        c = pattern[i]
-        if c == "%":
-            regex += ".*"
-        elif c == "_":
-            regex += "."
-        elif c == "[" and "]" in pattern[i:]:
-            j = pattern.index("]", i)
-            regex += "[" + pattern[i + 1:j].replace("\\", "\\\\") + "]"
-            i = j
-        else:
-            regex += re.escape(c)
-        i += 1
+    regex = "".join(".*" if c == "%" else "." if c == "_" else re.escape(c) for c in pattern)
     return re.fullmatch(regex, value, re.I | re.S) is not None
 
 
@@ -825,14 +760,10 @@ def has_aggregate(e):
         return False
     if e[0] == "func" and e[1] in AGGREGATES:
         return True
-    if e[0] in ("subquery", "exists", "in_select"):
+    if e[0] in ("subquery", "exists"):
         return False
     return any(has_aggregate(x) for x in e[1:] if isinstance(x, tuple)) or \
         any(has_aggregate(y) for x in e[1:] if isinstance(x, list) for y in x if isinstance(y, tuple))
-
-
-class Return(Exception):
-    pass
 
 
 class Session:
@@ -852,8 +783,6 @@ class Session:
         with self.server.lock:
             try:
                 self.run_statements(Parser(text).batch(), Scope(variables), results)
-            except Return:
-                pass
             except SqlError as e:
                 results.events.append(("error", e))
             except RecursionError:
@@ -915,14 +844,12 @@ class Session:
                         i = self.column_index(table, col)
                         row[i] = convert(self.eval(e, scope, env), table.columns[i][1])
                     n += 1
-            scope.rowcount = n
             return results.count("update", n)
         if kind == "delete":
             table = self.table(stmt[1], scope)
             keep = [r for r in table.rows if not (stmt[2] is None or self.truth(stmt[2], scope, self.row_env(table, r, None)))]
             n = len(table.rows) - len(keep)
             table.rows[:] = keep
-            scope.rowcount = n
             return results.count("delete", n)
         if kind == "create_table":
             name = stmt[1][-1]
@@ -972,11 +899,11 @@ class Session:
             self.database.objects[name.lower()] = (self.server.new_object_id(), "P", name)
             return
         if kind == "drop":
-            name = stmt[2][-1]
+            name = stmt[1][-1]
             store = self.server.global_temp if name.startswith("##") else scope.temp if name.startswith("#") else \
-                self.database.procedures if stmt[1] in ("PROCEDURE", "PROC") else self.database.tables
+                self.database.tables
             if name.lower() not in store:
-                if stmt[3]:
+                if stmt[2]:
                     return
                 raise SqlError(3701, "Cannot drop the table '%s', because it does not exist or you do not have permission." % name)
             del store[name.lower()]
@@ -994,10 +921,7 @@ class Session:
             sql = self.eval(stmt[1], scope, {})
             return self.run_statements(Parser(sql or "").batch(), Scope(None, scope), results)
         if kind == "exec":
-            ret = self.exec_procedure(stmt[1], stmt[2], scope, results)
-            if len(stmt) > 3 and stmt[3]:
-                scope.set(stmt[3], ret)
-            return
+            return self.exec_procedure(stmt[1], stmt[2], scope, results)
         if kind == "use":
             db = self.server.database(stmt[1])
             if not db:
@@ -1027,11 +951,6 @@ class Session:
             if kind == "deallocate":
                 del self.cursors[stmt[1].lower()]
             return
-        if kind == "print":
-            results.events.append(("message", str(self.eval(stmt[1], scope, {}))))
-            return
-        if kind == "return":
-            raise Return()
         raise SqlError(102, "Incorrect syntax near '%s'." % kind)
 
     def cursor(self, name):
@@ -1049,8 +968,7 @@ class Session:
             inner = Scope(None, scope)
             for n, v in values[2:]:
                 inner.variables[n] = v
-            self.run_statements(Parser(sql or "").batch(), inner, results)
-            return 0
+            return self.run_statements(Parser(sql or "").batch(), inner, results)
         if name == "sp_addrolemember":
             named = dict(values)
             role = named.get("@rolename", values[0][1] if values else None)
@@ -1058,37 +976,23 @@ class Session:
             r, m = self.database.principal(role), self.database.principal(member)
             if not r or r["type"] != "R" or not m:
                 raise SqlError(15410, "User or role '%s' does not exist in this database." % (member if r else role))
-            self.database.members.add((r["id"], m["id"]))
-            return 0
+            return self.database.members.add((r["id"], m["id"]))
         if name == "sp_configure":
-            if len(values) > 1:
-                self.server.config[str(values[0][1]).lower()] = values[1][1]
-            return 0
+            return
         if name == "xp_cmdshell":
             lines = self.cmdshell(str(values[0][1] if values else ""))
-            results.rows([("output", "nvarchar")], [[line] for line in lines])
-            return 0
+            return results.rows([("output", "nvarchar")], [[line] for line in lines])
         proc = self.database.procedures.get(name)
         if not proc:
             raise SqlError(2812, "Could not find stored procedure '%s'." % parts[-1])
         inner = Scope(None, scope)
-        for i, (var, typ, default) in enumerate(proc[1]):
-            inner.declare(var, typ)
-            positional = [v for n, v in values if n is None]
-            named = dict(values)
-            if var.lower() in named:
-                inner.set(var, named[var.lower()])
-            elif i < len(positional):
-                inner.set(var, positional[i])
-            elif default is not None:
-                inner.set(var, self.eval(default, inner, {}))
-            else:
+        named = dict(values)
+        for var, typ in proc[1]:
+            if var.lower() not in named:
                 raise SqlError(201, "Procedure or function '%s' expects parameter '%s', which was not supplied." % (proc[0], var))
-        try:
-            self.run_statements(proc[2], inner, results)
-        except Return:
-            pass
-        return 0
+            inner.declare(var, typ)
+            inner.set(var, named[var.lower()])
+        self.run_statements(proc[2], inner, results)
 
     def cmdshell(self, command):
         """xp_cmdshell runs a Windows shell command on the server's host; here the two that the project's procedure
@@ -1131,11 +1035,10 @@ class Session:
         for values in rows:
             if len(values) != len(cols):
                 raise SqlError(213, "Column name or number of supplied values does not match table definition.")
-            row = [self.eval(d, scope, {}) if d is not None else None for d in table.defaults]
+            row = [None] * len(table.columns)
             for i, v in zip(cols, values):
                 row[i] = convert(v, table.columns[i][1])
             table.rows.append(row)
-        scope.rowcount = len(rows)
         results.count("insert", len(rows))
 
     def column_index(self, table, col):
@@ -1166,34 +1069,24 @@ class Session:
         if db is None:
             return None
         if schema == "sys":
-            if name in ("objects", "all_objects", "tables", "procedures"):
-                rows = [[n, oid, t, 1] for oid, t, n in db.objects.values()
-                        if name in ("objects", "all_objects") or (name == "tables") == (t == "U")]
-                return ["name", "object_id", "type", "schema_id"], rows
+            if name in ("objects", "all_objects"):
+                return ["name", "object_id", "type", "schema_id"], [[n, oid, t, 1] for oid, t, n in db.objects.values()]
             if name == "schemas":
                 return ["name", "schema_id"], [[n, i] for n, i in db.schemas.items()]
             if name == "databases":
                 return ["name", "database_id"], [[d.name, d.id] for d in self.server.databases.values()]
-            if name in ("server_principals", "sql_logins"):
+            if name == "server_principals":
                 return ["name", "principal_id", "type"], [[l["name"], l["id"], "S"] for l in self.server.logins.values()]
             if name == "database_principals":
                 return ["name", "principal_id", "type"], [[p["name"], p["id"], p["type"]] for p in db.principals.values()]
             if name == "database_role_members":
                 return ["role_principal_id", "member_principal_id"], [list(m) for m in sorted(db.members)]
-        if schema == "information_schema":
-            if name == "routines":
-                return ["ROUTINE_CATALOG", "ROUTINE_SCHEMA", "ROUTINE_NAME", "ROUTINE_TYPE"], \
-                    [[db.name, "dbo", p[0], "PROCEDURE"] for p in db.procedures.values()]
-            if name == "tables":
-                return ["TABLE_CATALOG", "TABLE_SCHEMA", "TABLE_NAME", "TABLE_TYPE"], \
-                    [[db.name, "dbo", t.name, "BASE TABLE"] for t in db.tables.values()]
+        if schema == "information_schema" and name == "routines":
+            return ["ROUTINE_CATALOG", "ROUTINE_SCHEMA", "ROUTINE_NAME"], [[db.name, "dbo", p[0]] for p in db.procedures.values()]
         return None
 
     def source_rows(self, source, scope):
         name, alias = source
-        if name[0] == "subquery":
-            columns, rows, _ = self.select(name[1], scope)
-            return alias, [c[0] for c in columns], rows
         if len(name) >= 2:
             view = self.catalog(name)
             if view is not None:
@@ -1218,7 +1111,6 @@ class Session:
             star_columns.append((alias.lower(), columns))
             joined = []
             for env in envs:
-                matched = False
                 for row in rows:
                     new = dict(env)
                     for c, v in zip(columns, row):
@@ -1226,13 +1118,6 @@ class Session:
                         new[alias.lower() + "." + c.lower()] = v
                     if cond is None or self.truth(cond, scope, new):
                         joined.append(new)
-                        matched = True
-                if kind == "left" and not matched:
-                    new = dict(env)
-                    for c in columns:
-                        new.setdefault(c.lower(), None)
-                        new[alias.lower() + "." + c.lower()] = None
-                    joined.append(new)
             envs = joined
         if where is not None:
             envs = [env for env in envs if self.truth(where, scope, env)]
@@ -1275,7 +1160,6 @@ class Session:
                     seen.add(key)
                     unique.append(row)
             out = unique
-        scope.rowcount = len(groups)
         return columns, out, assigned
 
     # expressions
@@ -1294,20 +1178,11 @@ class Session:
                 return self.server.host
             if name == "@@FETCH_STATUS":
                 return scope.root().fetch_status
-            if name == "@@ROWCOUNT":
-                return scope.rowcount
-            if name == "@@VERSION":
-                return "Microsoft SQL Server stand-in - %s" % self.server.version
             raise SqlError(137, "Must declare the scalar variable \"%s\"." % name)
         if kind == "col":
             key = ".".join(e[1][-2:])
             if key in env:
                 return env[key]
-            outer = scope
-            while outer is not None:
-                if outer.env and key in outer.env:
-                    return outer.env[key]
-                outer = outer.parent
             raise SqlError(207, "Invalid column name '%s'." % e[1][-1])
         if kind == "and":
             a = self.eval(e[1], scope, env, group)
@@ -1336,20 +1211,13 @@ class Session:
         if kind == "in":
             a = self.eval(e[1], scope, env, group)
             return None if a is None else any(compare(a, v) == 0 for v in (self.eval(x, scope, env, group) for x in e[2]) if v is not None)
-        if kind == "in_select":
-            a = self.eval(e[1], scope, env, group)
-            rows = self.select(e[2], scope.outer(env))[1]
-            return None if a is None else any(r[0] is not None and compare(a, r[0]) == 0 for r in rows)
-        if kind == "between":
-            a = self.eval(e[1], scope, env, group)
-            return compare(a, self.eval(e[2], scope, env, group)) >= 0 and compare(a, self.eval(e[3], scope, env, group)) <= 0
         if kind == "isnull":
             v = self.eval(e[1], scope, env, group)
             return (v is not None) if e[2] else (v is None)
         if kind == "exists":
-            return len(self.select(e[1], scope.outer(env))[1]) > 0
+            return len(self.select(e[1], scope)[1]) > 0
         if kind == "subquery":
-            rows = self.select(e[1], scope.outer(env))[1]
+            rows = self.select(e[1], scope)[1]
             return rows[0][0] if rows else None
         if kind == "arith":
             a, b = self.eval(e[2], scope, env, group), self.eval(e[3], scope, env, group)
@@ -1372,8 +1240,6 @@ class Session:
                 if hit:
                     return self.eval(value, scope, env, group)
             return self.eval(e[3], scope, env, group) if e[3] is not None else None
-        if kind == "cast":
-            return convert(self.eval(e[1], scope, env, group), e[2])
         if kind == "func":
             return self.function(e[1], e[2], scope, env, group)
         raise SqlError(102, "Incorrect syntax.")
@@ -1388,11 +1254,9 @@ class Session:
                 return len(values)
             if not values:
                 return None
-            if name == "SUM":
-                return sum(to_number(v) for v in values)
             best = values[0]
             for v in values[1:]:
-                if (compare(v, best) > 0) == (name == "MAX"):
+                if compare(v, best) > 0:
                     best = v
             return best
         values = [self.eval(a, scope, env, group) for a in args]
@@ -1405,17 +1269,11 @@ class Session:
             if None in values[:3]:
                 return None
             return re.sub(re.escape(str(values[1])), lambda m: str(values[2]), str(first), flags=re.I) if values[1] else first
-        if name in ("UPPER", "LOWER", "LTRIM", "RTRIM", "LEN"):
-            if first is None:
-                return None
-            s = str(first)
-            return {"UPPER": s.upper, "LOWER": s.lower, "LTRIM": s.lstrip, "RTRIM": s.rstrip,
-                    "LEN": lambda: len(s.rstrip())}[name]()
+        if name == "UPPER":
+            return None if first is None else str(first).upper()
         if name == "DB_ID":
             db = self.server.database(first) if values else self.database
             return db.id if db else None
-        if name == "DB_NAME":
-            return self.database.name if not values else next((d.name for d in self.server.databases.values() if d.id == first), None)
         if name == "OBJECT_ID":
             parts = [p for p in re.split(r"\.", str(first or "")) if p]
             parts = [p[1:-1] if p.startswith("[") and p.endswith("]") else p for p in parts]
@@ -1423,20 +1281,13 @@ class Session:
                 return None
             db = self.server.database(parts[-3]) if len(parts) >= 3 else self.database
             return db.object_id(parts[-1]) if db else None
-        if name in ("DATABASE_PRINCIPAL_ID", "USER_ID"):
+        if name == "DATABASE_PRINCIPAL_ID":
             p = self.database.principal(first)
             return p["id"] if p else None
         if name == "USER_NAME":
             return next((p["name"] for p in self.database.principals.values() if p["id"] == first), None)
-        if name == "SUSER_ID":
-            login = self.server.logins.get(str(first or "").lower())
-            return login["id"] if login else None
         if name == "SERVERPROPERTY":
-            prop = str(first or "").lower()
-            return {"productversion": self.server.version, "servername": self.server.host,
-                    "machinename": self.server.host, "edition": "Developer Edition (64-bit)"}.get(prop)
-        if name in ("GETDATE", "SYSDATETIME", "CURRENT_TIMESTAMP"):
-            return datetime.datetime.now().strftime("%Y-%m-%d %H:%M:%S.%f")[:-3]
+            return {"productversion": self.server.version, "servername": self.server.host}.get(str(first or "").lower())
         raise SqlError(195, "'%s' is not a recognized built-in function name." % name)
 
 
@@ -1460,22 +1311,12 @@ class Scope:
         self.temp = {}
         self.parent = parent
         self.fetch_status = -1
-        self.rowcount = 0
-        self.env = None
 
     def root(self):
         s = self
         while s.parent is not None:
             s = s.parent
         return s
-
-    def outer(self, env):
-        """A scope for a subquery: the same variables, and the outer row's columns."""
-        inner = Scope(None, None)
-        inner.variables, inner.types, inner.tables, inner.temp = self.variables, self.types, self.tables, self.temp
-        inner.parent = self
-        inner.env = env
-        return inner
 
     def declare(self, name, typ):
         self.variables.setdefault(name.lower(), None)
@@ -1537,8 +1378,6 @@ def sqlcmd(server, opts):
                 lines.append(" ".join(c[0] for c in event[1]))
                 lines.extend(" ".join("NULL" if v is None else str(v) for v in row) for row in event[2])
                 lines.append("(%d rows affected)" % len(event[2]))
-            elif event[0] == "message":
-                lines.append(event[1])
             elif event[0] == "error":
                 e = event[1]
                 lines.append("Msg %d, Level %d, State 1, Server %s, Line 1" % (e.number, e.severity, server.host))
