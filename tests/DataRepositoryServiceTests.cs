@@ -147,12 +147,13 @@ namespace Fennotra.WebserverSetup.Shared.Tests
                     ["IsValid"] = "true",
                     ["SMTPServer"] = null
                 }, "8080");
-                data.UpdateZzProfile(new SortedDictionary<string, string> { ["CompanyName"] = "Acme Ltd" }, "");
+                Assert.Equal("8080", data.GetZzProfileValue("HTTPPort"));
+                data.UpdateZzProfile(new SortedDictionary<string, string> { ["CompanyName"] = "Acme Ltd" }, "9090");
 
                 Assert.Equal("Acme Ltd", data.GetZzProfileValue("CompanyName"));
                 Assert.Equal(host, data.GetZzProfileValue("FennotraServer"));
-                Assert.Equal("", data.GetZzProfileValue("HTTPPort"));
-                Assert.Equal($"http://{host}:", data.GetZzProfileValue("FennotraServerUrl"));
+                Assert.Equal("9090", data.GetZzProfileValue("HTTPPort"));
+                Assert.Equal($"http://{host}:9090", data.GetZzProfileValue("FennotraServerUrl"));
                 Assert.Equal("", data.GetZzProfileValue("SMTPServer"));
                 Assert.Null(data.GetZzProfileValue("MfaSingleSignOn"));
                 Assert.Null(data.GetZzProfileValue("IsValid"));
