@@ -42,9 +42,6 @@ class Tok:
     def is_kw(self, *words):
         return self.kind == "id" and not self.quoted and self.value.upper() in words
 
-    def __repr__(self):
-        return "%s:%r" % (self.kind, self.value)
-
 
 def tokenize(text):
     tokens, pos = [], 0
@@ -74,7 +71,6 @@ def tokenize(text):
 # --------------------------------------------------------------------------------------------------------- parser
 class Parser:
     def __init__(self, text):
-        self.text = text
         self.toks = tokenize(text)
         self.i = 0
 
@@ -680,7 +676,7 @@ class Server:
         if db is None or not (login["sysadmin"] or db.name == "master" or
                               any(p["login"] and p["login"].lower() == user.lower() for p in db.principals.values())):
             raise SqlError(4060, 'Cannot open database "%s" requested by the login. The login failed.' % database, 11)
-        return Session(self, login, db)
+        return Session(self, db)
 
 
 # ------------------------------------------------------------------------------------------------------- results
@@ -767,8 +763,8 @@ def has_aggregate(e):
 
 
 class Session:
-    def __init__(self, server, login, database):
-        self.server, self.login, self.database = server, login, database
+    def __init__(self, server, database):
+        self.server, self.database = server, database
         self.login_database = database
         self.cursors = {}
 
@@ -947,7 +943,7 @@ class Session:
                 scope.root().fetch_status = -1
             return
         if kind in ("close", "deallocate"):
-            cursor = self.cursor(stmt[1])
+            self.cursor(stmt[1])
             if kind == "deallocate":
                 del self.cursors[stmt[1].lower()]
             return
