@@ -1,8 +1,10 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Data;
 using System.IO;
 using System.Net;
+using Fennotra.WebserverSetup.Shared.Models;
 using Xunit;
 
 namespace Fennotra.WebserverSetup.Shared.Tests
@@ -158,6 +160,21 @@ namespace Fennotra.WebserverSetup.Shared.Tests
                 Assert.Null(data.GetZzProfileValue("MfaSingleSignOn"));
                 Assert.Null(data.GetZzProfileValue("IsValid"));
                 Assert.False(data.IsInitInstallation("CompanyName"));
+            }
+        }
+
+        [Fact]
+        public void StoredProceduresGetTheirParameters()
+        {
+            using (var sql = new SqlServer("FennotraData"))
+            {
+                var handler = sql.Handler("FennotraData");
+                handler.ExecuteNonQuery("CREATE TABLE Crew (Name varchar(20))", CommandType.Text);
+                handler.ExecuteNonQuery("CREATE PROCEDURE dbo.AddCrew (@name varchar(20)) AS INSERT INTO Crew VALUES (@name)", CommandType.Text);
+                handler.ExecuteNonQuery("CREATE PROCEDURE dbo.CountCrew (@name varchar(20)) AS SELECT COUNT(*) FROM Crew WHERE Name = @name", CommandType.Text);
+
+                Assert.Equal(1, handler.ExecuteNonQuery("dbo.AddCrew", CommandType.StoredProcedure, new SPParameter { ParamName = "@name", Value = "ann" }));
+                Assert.Equal(1, handler.GetItem<int>("dbo.CountCrew", CommandType.StoredProcedure, new SPParameter { ParamName = "@name", Value = "ann" }));
             }
         }
 

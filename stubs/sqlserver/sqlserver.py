@@ -5,7 +5,8 @@ Usage: sqlserver.py PORT ADMIN_LOGIN ADMIN_PASSWORD [DATABASE ...]
   (PORT 0 picks a free one; the first line printed is "listening on PORT"; SQLSERVER_VERSION sets ProductVersion)
 
 It speaks TDS 7.4 on 127.0.0.1 as Mono's System.Data.SqlClient does (PRELOGIN without encryption or MARS, LOGIN7, SQL
-batches and RPC calls of sp_executesql) and runs what it receives through tsql.py against its own state, kept in memory.
+batches, RPC calls of sp_executesql and of procedures) and runs what it receives through tsql.py against its own state,
+kept in memory.
 """
 import os
 import socketserver
@@ -272,7 +273,10 @@ class Handler(socketserver.BaseRequestHandler):
                 results = tsql.Results()
                 results.events.append(("error", e))
                 return response(results, True)
-            if name.lower() != "sp_executesql" or not params:
+            if name.lower() != "sp_executesql":
+                call = "EXEC %s %s" % (name, ", ".join("%s = %s" % (p, p) for p, _ in params))
+                return response(session.run_batch(call, dict(params)), True)
+            if not params:
                 results = tsql.Results()
                 results.events.append(("error", tsql.SqlError(2812, "Could not find stored procedure '%s'." % name)))
                 return response(results, True)

@@ -122,6 +122,7 @@ namespace Fennotra.WebserverSetup.Shared.DBRepository
                                     }
                                 }
 
+                                cmd.CommandType = type;
                                 cmd.CommandText = sql;
                                 value = (T)Convert.ChangeType(cmd.ExecuteScalar(), typeof(T));
                             }
@@ -173,6 +174,7 @@ namespace Fennotra.WebserverSetup.Shared.DBRepository
                                         cmd.Parameters.AddWithValue(dmParameter.ParamName, dmParameter.Value);
                                     }
                                 }
+                                cmd.CommandType = type;
                                 cmd.CommandText = sql;
                                return cmd.ExecuteNonQuery();
                             }
