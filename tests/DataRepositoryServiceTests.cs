@@ -29,6 +29,8 @@ namespace Fennotra.WebserverSetup.Shared.Tests
                 var board = sql.Service("FennotraBoard");
                 Assert.True(data.ExecuteNonSqlQuery("CREATE TABLE Jobs (Id int); INSERT INTO Jobs VALUES (1)", null));
                 Assert.True(board.ExecuteNonSqlQuery("CREATE TABLE Boards (Id int); INSERT INTO Boards VALUES (1)", null));
+                board.ExecuteNonSqlQuery("CREATE SCHEMA FieldTimeReportingArchive", null);
+                board.ExecuteNonSqlQuery("CREATE TABLE FieldTimeReportingArchive.Shifts (Id int)", null);
 
                 var password = data.CreateFennotraAppSqlUser(VariableName.FennotraAppSqlUser, "", Role, "FennotraData");
 

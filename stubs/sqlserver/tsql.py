@@ -1,5 +1,5 @@
 """The T-SQL part of the Microsoft SQL Server stand-in (see sqlserver.py): a small interpreter for the statements that
-the project and its scripts send, run against the server's own state (databases, logins, users, roles, grants, tables
+the project and its scripts send, run against the server's own state (databases, logins, users, roles, grants, schemas, tables
 with their rows, procedures). Python 3 standard library only."""
 import os
 import re
@@ -13,6 +13,7 @@ DESC DISTINCT DROP ELSE END EXEC EXECUTE EXISTS FETCH FOR FROM GO GRANT GROUP HA
 LEFT LIKE NOT NULL ON OPEN OR ORDER PRINT PROC PROCEDURE RECONFIGURE RETURN ROLLBACK SELECT SET TABLE THEN TO TOP
 TRAN TRANSACTION UNION UPDATE USE VALUES WHEN WHERE WHILE WITH""".split())
 AGGREGATES = {"COUNT", "MAX"}
+CHAR_TYPES = {"char", "varchar", "nchar", "nvarchar"}
 
 
 class SqlError(Exception):
@@ -290,6 +291,8 @@ class Parser:
     def type_name(self):
         typ = self.name().lower()
         if self.accept_op("("):
+            if typ in CHAR_TYPES and self.tok.kind == "num":
+                typ += "(%s)" % self.tok.value
             while not self.accept_op(")"):
                 self.next()
         return typ
@@ -339,6 +342,8 @@ class Parser:
             return ("create_table", name, cols)
         if kind == "DATABASE":
             return ("create_database", self.name())
+        if kind == "SCHEMA":
+            return ("create_schema", self.name())
         if kind == "LOGIN":
             name = self.name()
             self.expect("WITH")
@@ -735,7 +740,8 @@ def convert(value, typ):
         return "1" if value else "0"
     if isinstance(value, float) and value.is_integer():
         return str(int(value))
-    return str(value)
+    length = re.fullmatch(r"\w+\((\d+)\)", typ)
+    return str(value)[:int(length.group(1))] if length else str(value)
 
 
 def compare(a, b):
@@ -859,10 +865,16 @@ class Session:
                 raise SqlError(2714, "There is already an object named '%s' in the database." % name)
             store[name.lower()] = Table(name, stmt[2])
             if not name.startswith("#"):
-                self.database.objects[name.lower()] = (self.server.new_object_id(), "U", name)
+                schema = stmt[1][-2] if len(stmt[1]) >= 2 else "dbo"
+                if schema not in self.database.schemas:
+                    raise SqlError(2760, "The specified schema name \"%s\" either does not exist or you do not have permission to use it." % schema)
+                self.database.objects[name.lower()] = (self.server.new_object_id(), "U", name, self.database.schemas[schema])
             return
         if kind == "create_database":
             return self.server.create_database(stmt[1])
+        if kind == "create_schema":
+            self.database.schemas[stmt[1]] = max(self.database.schemas.values()) + 1
+            return
         if kind == "create_login":
             name, opts = stmt[1], stmt[2]
             if name.lower() in self.server.logins:
@@ -892,7 +904,7 @@ class Session:
             if name.lower() in self.database.procedures:
                 raise SqlError(2714, "There is already an object named '%s' in the database." % name)
             self.database.procedures[name.lower()] = (name, stmt[2], stmt[3])
-            self.database.objects[name.lower()] = (self.server.new_object_id(), "P", name)
+            self.database.objects[name.lower()] = (self.server.new_object_id(), "P", name, 1)
             return
         if kind == "drop":
             name = stmt[1][-1]
@@ -1066,7 +1078,7 @@ class Session:
             return None
         if schema == "sys":
             if name in ("objects", "all_objects"):
-                return ["name", "object_id", "type", "schema_id"], [[n, oid, t, 1] for oid, t, n in db.objects.values()]
+                return ["name", "object_id", "type", "schema_id"], [[n, oid, t, sid] for oid, t, n, sid in db.objects.values()]
             if name == "schemas":
                 return ["name", "schema_id"], [[n, i] for n, i in db.schemas.items()]
             if name == "databases":

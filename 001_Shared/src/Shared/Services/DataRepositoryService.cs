@@ -77,8 +77,8 @@ namespace Fennotra.WebserverSetup.Shared.Services
                             SELECT @SqlStatement ='CREATE ROLE ' + QUOTENAME(@roleName)
                             EXEC sp_executesql @SqlStatement
                             END
-                            DECLARE @tempSchemaTable TABLE(Name NVARCHAR(20))
-                            DECLARE @schemaName NVARCHAR(20)
+                            DECLARE @tempSchemaTable TABLE(Name NVARCHAR(128))
+                            DECLARE @schemaName NVARCHAR(128)
                             INSERT INTO @tempSchemaTable
                             SELECT DISTINCT  s.name
                             FROM sys.all_objects ao
@@ -306,8 +306,8 @@ namespace Fennotra.WebserverSetup.Shared.Services
                             SELECT @SqlStatement ='CREATE ROLE ' + QUOTENAME(@roleName)
                             EXEC sp_executesql @SqlStatement
                             END
-                            DECLARE @tempSchemaTable TABLE(Name NVARCHAR(20))
-                            DECLARE @schemaName NVARCHAR(20)
+                            DECLARE @tempSchemaTable TABLE(Name NVARCHAR(128))
+                            DECLARE @schemaName NVARCHAR(128)
                             INSERT INTO @tempSchemaTable
                             SELECT DISTINCT  s.name
                             FROM sys.all_objects ao
@@ -520,8 +520,8 @@ ELSE
             {
                 string quotedDbName = "[" + dbName.Replace("]", "]]") + "]";
                 string sql = $@"USE {quotedDbName};
-                    DECLARE @tempSchemaTable TABLE(Name NVARCHAR(20))
-                    DECLARE @schemaName NVARCHAR(20)
+                    DECLARE @tempSchemaTable TABLE(Name NVARCHAR(128))
+                    DECLARE @schemaName NVARCHAR(128)
                     , @SqlStatement NVARCHAR(MAX)
                     IF NOT EXISTS(SELECT principal_id FROM sys.database_principals WHERE name = @userName) BEGIN
                     SELECT @SqlStatement = 'CREATE USER '+QUOTENAME(@userName) +'FOR LOGIN '+QUOTENAME(@userName)
