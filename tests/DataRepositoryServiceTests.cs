@@ -97,11 +97,12 @@ namespace Fennotra.WebserverSetup.Shared.Tests
             using (var sql = new SqlServer("FennotraData"))
             {
                 var data = sql.Service("FennotraData");
-                var folder = StubProcess.NewFolder();
+                var folder = Directory.CreateDirectory(Path.Combine(StubProcess.NewFolder(), "Crew's scripts")).FullName;
+                data.ExecuteNonSqlQuery("CREATE LOGIN deployer WITH PASSWORD = 'Dep loy''s'; CREATE USER deployer FOR LOGIN deployer", null);
                 File.WriteAllText(Path.Combine(folder, "JA_FT_001.sql"), "CREATE TABLE Crew (Name varchar(20))\nGO\nINSERT INTO Crew VALUES ('ann')\nGO\n");
                 File.WriteAllText(Path.Combine(folder, "ja_ft_002.sql"), "INSERT INTO Crew VALUES ('bob'), ('cy')\n");
                 File.WriteAllText(Path.Combine(folder, "JA_WS_001.sql"), "INSERT INTO Crew VALUES ('web')\n");
-                var srvData = new Hashtable { ["DBName"] = "FennotraData", ["DBUserName"] = "sa", ["DBPassword"] = SqlServer.AdminPassword };
+                var srvData = new Hashtable { ["DBName"] = "FennotraData", ["DBUserName"] = "deployer", ["DBPassword"] = "Dep loy's" };
 
                 data.PreInstallSqlObjects("FennotraData");
                 data.PreInstallSqlObjects("FennotraData");
@@ -109,6 +110,7 @@ namespace Fennotra.WebserverSetup.Shared.Tests
 
                 Assert.Contains("(1 rows affected)", sql.LogText);
                 Assert.DoesNotContain("There is already an object", sql.LogText);
+                Assert.Equal(0, sql.Handler("FennotraData").GetItem<int>("SELECT value_in_use FROM sys.configurations WHERE name = 'xp_cmdshell'", CommandType.Text));
                 Assert.True(data.ExecuteNonSqlQuery("DELETE FROM Crew WHERE Name IN (@a, @b, @c)",
                     new Dictionary<string, string> { ["@a"] = "ann", ["@b"] = "bob", ["@c"] = "cy" }));
                 Assert.False(data.ExecuteNonSqlQuery("DELETE FROM Crew", null));

@@ -1,6 +1,6 @@
 """The T-SQL part of the Microsoft SQL Server stand-in (see sqlserver.py): a small interpreter for the statements that
-the project and its scripts send, run against the server's own state (databases, logins, users, roles, grants, schemas, tables
-with their rows, procedures). Python 3 standard library only."""
+the project and its scripts send, run against the server's own state (configuration options, databases, logins, users,
+roles, grants, schemas, tables with their rows, procedures). Python 3 standard library only."""
 import os
 import re
 import shlex
@@ -658,6 +658,7 @@ class Server:
                                        "default_db": "master"}}
         self.databases = {}
         self.global_temp = {}
+        self.configurations = {"show advanced options": 0, "xp_cmdshell": 0}
         for name in SYSTEM_DATABASES + list(databases):
             self.create_database(name)
 
@@ -986,8 +987,16 @@ class Session:
                 raise SqlError(15410, "User or role '%s' does not exist in this database." % (member if r else role))
             return self.database.members.add((r["id"], m["id"]))
         if name == "sp_configure":
+            option = str(values[0][1]).lower()
+            if option not in self.server.configurations or \
+                    option != "show advanced options" and not self.server.configurations["show advanced options"]:
+                raise SqlError(15123, "The configuration option '%s' does not exist, or it may be an advanced option." % values[0][1])
+            self.server.configurations[option] = int(values[1][1])
             return
         if name == "xp_cmdshell":
+            if not self.server.configurations["xp_cmdshell"]:
+                raise SqlError(15281, "SQL Server blocked access to procedure 'sys.xp_cmdshell' of component 'xp_cmdshell' "
+                                      "because this component is turned off as part of the security configuration for this server.")
             lines = self.cmdshell(str(values[0][1] if values else ""))
             return results.rows([("output", "nvarchar")], [[line] for line in lines])
         proc = self.database.procedures.get(name)
@@ -1004,7 +1013,7 @@ class Session:
 
     def cmdshell(self, command):
         """xp_cmdshell runs a Windows shell command on the server's host; here the two that the project's procedure
-        runs: 'dir /b "folder"' and 'sqlcmd -S host -U user -P password -d database -i "file"'."""
+        runs: 'dir /b "folder"' and 'sqlcmd -S "host" -U "user" -P "password" -d "database" -i "file"'."""
         try:
             args = shlex.split(command.replace("\\", "/"), posix=True)
         except ValueError:
@@ -1081,6 +1090,8 @@ class Session:
                 return ["name", "object_id", "type", "schema_id"], [[n, oid, t, sid] for oid, t, n, sid in db.objects.values()]
             if name == "schemas":
                 return ["name", "schema_id"], [[n, i] for n, i in db.schemas.items()]
+            if name == "configurations":
+                return ["name", "value", "value_in_use"], [[n, v, v] for n, v in self.server.configurations.items()]
             if name == "databases":
                 return ["name", "database_id"], [[d.name, d.id] for d in self.server.databases.values()]
             if name == "server_principals":

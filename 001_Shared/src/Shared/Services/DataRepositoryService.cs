@@ -382,6 +382,9 @@ namespace Fennotra.WebserverSetup.Shared.Services
                                                 AS
  
                                                     -- To allow advanced options to be changed.
+                                                DECLARE @advancedOptions int, @cmdShell int
+                                                SELECT @advancedOptions = value_in_use FROM sys.configurations WHERE name = 'show advanced options'
+                                                SELECT @cmdShell = value_in_use FROM sys.configurations WHERE name = 'xp_cmdshell'
                                                 EXEC sp_configure 'show advanced options', 1
  
                                                 RECONFIGURE
@@ -392,7 +395,7 @@ namespace Fennotra.WebserverSetup.Shared.Services
                                                 -- To update the currently configured value for this feature.
                                                 RECONFIGURE
  
-                                                declare @commandPath varchar(200)
+                                                declare @commandPath varchar(4000)
                                                 set @commandPath='dir /b ""' + @directoryPath  + '""'
 
                                                     BEGIN TRANSACTION
@@ -421,8 +424,8 @@ namespace Fennotra.WebserverSetup.Shared.Services
                                                                 Declare @hostName varchar(50)
                                                                 select @hostName = @@SERVERNAME
 
-                                                                SET @vSQLStmt = 'master.dbo.xp_cmdshell ''sqlcmd -S ' + @hostName + ' -U ' + @username + ' -P ' + @password + ' -d ' + @database + ' -i ""' + @directoryPath + '\' + @vFileName + '""'''
-                                                                EXECUTE(@vSQLStmt)
+                                                                SET @vSQLStmt = 'sqlcmd -S ""' + @hostName + '"" -U ""' + REPLACE(@username, '""', '""""') + '"" -P ""' + REPLACE(@password, '""', '""""') + '"" -d ""' + REPLACE(@database, '""', '""""') + '"" -i ""' + @directoryPath + '\' + @vFileName + '""'
+                                                                EXECUTE master.dbo.xp_cmdshell @vSQLStmt
 
                                                                 FETCH NEXT FROM cFiles INTO @vFileName
                                                         END
@@ -431,7 +434,13 @@ namespace Fennotra.WebserverSetup.Shared.Services
                                                         DEALLOCATE cFiles
 
                                                         DROP TABLE ##SQLFiles
-                                                COMMIT TRANSACTION";
+                                                COMMIT TRANSACTION
+
+                                                -- To set the features back as they were.
+                                                EXEC sp_configure 'xp_cmdshell', @cmdShell
+                                                RECONFIGURE
+                                                EXEC sp_configure 'show advanced options', @advancedOptions
+                                                RECONFIGURE";
 
                 _wSDBRepositoryHandler.ExecuteNonQuery(sql, CommandType.Text);
             }
@@ -471,7 +480,7 @@ ELSE
             appProfile.Remove("MfaSingleSignOn");
             appProfile["FennotraServer"] = System.Net.Dns.GetHostEntry(string.Empty).HostName;
             appProfile["HTTPPort"] = string.IsNullOrWhiteSpace(httpPort) ? "" : httpPort;
-            appProfile["FennotraServerUrl"] = $"http://{appProfile["FennotraServer"]}:{appProfile["HTTPPort"]}";
+            appProfile["FennotraServerUrl"] = $"http://{appProfile["FennotraServer"]}" + (string.IsNullOrWhiteSpace(httpPort) ? "" : ":" + httpPort);
 
             var tableSql = @"
                                        IF  NOT EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'[dbo].[zzProfile]') AND type in (N'U'))
