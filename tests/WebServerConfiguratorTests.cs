@@ -38,6 +38,14 @@ namespace Fennotra.WebserverSetup.Shared.Tests
         }
 
         [Fact]
+        public void ConfigureWithoutHttpsPortReservesHttpOnly()
+        {
+            _configurator.Configure(new Hashtable { ["HttpPort"] = "8080" }, () => { });
+
+            Assert.Equal(new[] { "http del urlacl url=http://+:8080/" }, File.ReadAllLines(_record));
+        }
+
+        [Fact]
         public void PortsWithLettersAreLeftOut()
         {
             _configurator.DeleteUrlAcl(new Hashtable { ["HttpPort"] = "80a", ["HTTPSPort"] = "8443" }, () => { });

@@ -49,15 +49,15 @@ namespace Fennotra.WebserverSetup.Shared.Services
 
         public void Configure(Hashtable SrvData, Action progressCallback)
         {
-            string Http_Port = "n/a";
+            string Http_Port = string.Empty;
             if (!string.IsNullOrWhiteSpace((string)SrvData["HttpPort"]) && IsSafePort((string)SrvData["HttpPort"]))
             {
                 Http_Port = ":" + (string)SrvData["HttpPort"];
             }
             Regex rgx = new Regex(@"^\d+$");
-            string Port_HTTPS = rgx.Match((string)SrvData["HTTPSPort"]).Success ?
+            string Port_HTTPS = rgx.Match((string)SrvData["HTTPSPort"] ?? string.Empty).Success ?
                 ":" + SrvData["HTTPSPort"]?.ToString() :
-                "n/a";
+                string.Empty;
             var CertificateName = (string)SrvData["Certificate"];
             var domainUserName = (string)SrvData["DomainUserName"];
             var exitCode = 0;
