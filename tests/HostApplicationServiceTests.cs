@@ -132,7 +132,29 @@ namespace Fennotra.WebserverSetup.Shared.Tests
                 Assert.Equal("ft", File.ReadAllText(Path.Combine(_folders.Applications, "FieldTime-API", "ft.dll")));
                 Assert.DoesNotContain("Readme.txt", webApi.Received);
                 Assert.Equal(4, webApi.Received.Split('\n').Count(t => t.Contains("/repository/")));
+
+                File.Delete(Path.Combine(_folders.Applications, "FieldTime-API", "ft.dll"));
+                Directory.CreateDirectory(Path.Combine(_folders.Applications, "FieldTime-API", "ft.dll"));
+                Assert.False(_service.UpdateApplications(Path.Combine(_folders.Root, "tmp2"), updateDir, applications.Skip(1), new[] { "FT.7z" },
+                    new HostRepoService(VariableName.ENV_VARIABLE, log, new HostingSystem()), new HostZipService(log), srvData, () => { }, () => { }));
             }
+        }
+
+        [Fact]
+        public void ZipPackagesExtractOverAnEarlierInstall()
+        {
+            _folders.Write("stage/a/app.dll", "new");
+            _folders.Write("stage/a/readme.txt", "readme");
+            _folders.Write("stage/b/readme.txt", "readme");
+            _folders.Write("stage/b/bin/lib.dll", "lib");
+            HostFolders.Run("7z", "a -tzip -bd ../../zips/a.zip app.dll readme.txt", Path.Combine(_folders.Root, "stage", "a"));
+            HostFolders.Run("7z", "a -tzip -bd ../../zips/b.zip readme.txt bin", Path.Combine(_folders.Root, "stage", "b"));
+            var appDir = Path.GetDirectoryName(_folders.Write("app/app.dll", "old"));
+
+            Assert.True(new HostZipService(_log).ExtractFiles(Path.Combine(_folders.Root, "zips"), appDir, null, null));
+
+            Assert.Equal("new", File.ReadAllText(Path.Combine(appDir, "app.dll")));
+            Assert.Equal("lib", File.ReadAllText(Path.Combine(appDir, "bin", "lib.dll")));
         }
 
         [Fact]

@@ -21,9 +21,21 @@ namespace Fennotra.WebserverSetup.Shared.Services
             beforeProgressCallback?.Invoke();
             try
             {
+                var root = Path.GetFullPath(appDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 foreach (var zipFile in Directory.GetFiles(directory, "*.zip"))
                 {
-                    ZipFile.ExtractToDirectory(zipFile, appDir);
+                    using (var archive = ZipFile.OpenRead(zipFile))
+                    {
+                        foreach (var entry in archive.Entries)
+                        {
+                            var target = Path.GetFullPath(Path.Combine(root, entry.FullName));
+                            if (!target.StartsWith(root))
+                                throw new IOException($"{entry.FullName} of {zipFile} is outside {appDir}");
+                            Directory.CreateDirectory(Path.GetDirectoryName(target));
+                            if (entry.Name.Length > 0)
+                                entry.ExtractToFile(target, true);
+                        }
+                    }
                 }
                 return true;
             }

@@ -11,7 +11,7 @@ namespace Fennotra.WebserverSetup.Shared.Services.Interfaces
         void MoveDirectory(string src, string dest);
         ApplicationEnvironment GetWebServerStatus(string appDir, string certName);
         bool UpdateApplications(string tmpDir, string updateDir, IEnumerable<AppCodeInfo> applications, IEnumerable<string> updateList, IHostRepoService hostRepoService, IHostZipService hostZipService, Hashtable srvData, Action beforeProgressCallback, Action afterProgressCallback);
-        void MoveArtifactFromTempToApplicationFolder(string tmpDir, string installationFolder, Action progressCallback, Action after);
+        bool MoveArtifactFromTempToApplicationFolder(string tmpDir, string installationFolder, Action progressCallback, Action after);
         bool UpdateUpdater(string tmpDir, string updateDir, IEnumerable<string> updateList, IHostRepoService hostRepoService, IHostZipService hostZipService,
             Action beforeProgressCallback, Action afterProgressCallback);
     }

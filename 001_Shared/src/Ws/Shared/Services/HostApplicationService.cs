@@ -384,6 +384,7 @@ namespace Fennotra.WebserverSetup.Shared.Services
 
         public bool UpdateApplications(string tmpDir, string updateDir, IEnumerable<AppCodeInfo> applications, IEnumerable<string> updateList, IHostRepoService hostRepoService, IHostZipService hostZipService, Hashtable srvData, Action beforeProgressCallback, Action afterProgressCallback)
         {
+            bool updated = true;
             if (applications != null)
             {
                 foreach (var app in applications)
@@ -417,11 +418,10 @@ namespace Fennotra.WebserverSetup.Shared.Services
                             if (app.ApplicationCode.Equals("WS"))
                             {
                                 _log.Write("Updating Updater/Uninstaller");
-                                MoveArtifactFromTempToApplicationFolder(tmpFolder,
+                                return MoveArtifactFromTempToApplicationFolder(tmpFolder,
                                                          VariableName.INSTALLET_UPDATER_DIR,
                                                          beforeProgressCallback,
                                                          afterProgressCallback);
-                                return true;
                             }
 
                             _log.Write("Application folderName " + app.FolderName);
@@ -451,7 +451,7 @@ namespace Fennotra.WebserverSetup.Shared.Services
 
                                 if (app.FolderName == "TemplateRunnerUtility") CheckTemplateRunnerUtilityEnvVariable(appDir);
 
-                                MoveArtifactFromTempToApplicationFolder(tmpFolder,
+                                updated &= MoveArtifactFromTempToApplicationFolder(tmpFolder,
                                                      appDir,
                                                      beforeProgressCallback,
                                                      afterProgressCallback);
@@ -460,7 +460,7 @@ namespace Fennotra.WebserverSetup.Shared.Services
                     }
                 }
             }
-            return true;
+            return updated;
         }
 
         private void UpdateWebServerAppSettings(string fileFullName, Hashtable srvData)
@@ -512,16 +512,18 @@ namespace Fennotra.WebserverSetup.Shared.Services
             }
         }
 
-        public void MoveArtifactFromTempToApplicationFolder(string tmpDir, string installationFolder, Action progressCallback, Action after)
+        public bool MoveArtifactFromTempToApplicationFolder(string tmpDir, string installationFolder, Action progressCallback, Action after)
         {
             try
             {
                 _directoryFileAccessService.GrantDirAccess(installationFolder, FileSystemRights.ReadAndExecute);
                 MoveDirectory(tmpDir, installationFolder);
+                return true;
             }
             catch (Exception ex)
             {
                 _log.Write("Exception to move files from " + tmpDir + " to " + installationFolder + " ::: " + ex.Message + " :::: Inner Exception: " + ex.InnerException?.Message);
+                return false;
             }
         }
 
@@ -540,6 +542,7 @@ namespace Fennotra.WebserverSetup.Shared.Services
             bool utilsTmpDir = hostZipService.ExtractZipFiles(tmpDir, _hostingSystem.PathCombine(updateDir, "7zDec.exe"), "Utils.7z", beforeProgressCallback, afterProgressCallback);
 
             bool commonTmpDir = hostZipService.ExtractZipFiles(tmpDir, _hostingSystem.PathCombine(updateDir, "7zDec.exe"), "Common.7z", beforeProgressCallback, afterProgressCallback);
+            if (!utilsTmpDir || !commonTmpDir) return false;
             MovePackagesFromTempToApplicationFolder(tmpDir, updateDir, beforeProgressCallback, out packageName);
 
             return true;
