@@ -39,6 +39,7 @@ namespace Fennotra.WebserverSetup.Shared.Tests
             Assert.NotEqual(config, again);
             Assert.NotEqual(config, new PackageSetupConfiguration { Preinstaller = new List<ActionStep>() });
             Assert.NotEqual(new PackageSetupConfiguration(), new PackageSetupConfiguration());
+            Assert.NotEqual(config, new PackageSetupConfiguration());
         }
 
         [Fact]
@@ -77,7 +78,7 @@ namespace Fennotra.WebserverSetup.Shared.Tests
             Assert.Equal("bob", service.GetUsername("bob@acme.example"));
             Assert.Equal("acme.example", service.GetDomain("bob@acme.example"));
             Assert.Equal("bob", service.GetUsername("bob"));
-            Assert.Equal("bob", service.GetDomain("bob"));
+            Assert.Equal("", service.GetDomain("bob"));
         }
 
         [Fact]

@@ -13,6 +13,7 @@ namespace Fennotra.WebserverSetup.Shared.Models
 
             return inputConfig != null
                     && this.Preinstaller != null
+                    && inputConfig.Preinstaller != null
                     && Enumerable.SequenceEqual(this.Preinstaller, inputConfig.Preinstaller);
         }
 

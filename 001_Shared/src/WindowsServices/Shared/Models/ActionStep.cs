@@ -12,7 +12,7 @@ namespace Fennotra.WebserverSetup.Shared.Models
             if (!(obj is ActionStep actionStep)) return false;
             return Silent == actionStep.Silent
                 && Log == actionStep.Log             
-                && ActionCommand.Equals(actionStep.ActionCommand);
+                && Equals(ActionCommand, actionStep.ActionCommand);
         }
     }
 }

@@ -4,6 +4,7 @@ namespace Fennotra.WebserverSetup.Shared.Models
     {
         private string _applicationCode;
 
+        [System.ThreadStatic]
         private static string _folderName;
         public bool IsCustomerApplication { get; set; }
         public bool IsServerSide { get; set; }

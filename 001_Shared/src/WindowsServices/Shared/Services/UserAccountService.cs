@@ -110,8 +110,11 @@ namespace Fennotra.WebserverSetup.Shared.Services
                 _log.Write("Get Local not Domain  Principal Context usr: " + userName);
                 ctx = new PrincipalContext(ContextType.Machine);
             }
-            var result = ctx.ValidateCredentials(userName, password);
-            return result;
+            using (ctx)
+            {
+                var result = ctx.ValidateCredentials(userName, password);
+                return result;
+            }
         }
 
         public string GetUsername(string userName)
@@ -142,7 +145,7 @@ namespace Fennotra.WebserverSetup.Shared.Services
                 var index = userName.IndexOf(@"\");
                 return userName.Substring(0, index);
             }
-            return userName;
+            return string.Empty;
         }
         [DllImport("advapi32.dll")]
         public static extern bool LogonUser(string lpszUsername, string lpszDomain, string lpszPassword,
@@ -168,6 +171,11 @@ namespace Fennotra.WebserverSetup.Shared.Services
                 var exMessage = e.InnerException != null ? e.InnerException.Message : e.Message;
                 _log.Write("Error in Impersonate user: " + userName + " LogonUser is not valid: " + exMessage);
                 return null;
+            }
+            finally
+            {
+                if (handle != IntPtr.Zero)
+                    CloseHandle(handle);
             }
         }
         public WindowsIdentity GetUserIdentity(string userName, string domain, string password)
@@ -209,6 +217,7 @@ namespace Fennotra.WebserverSetup.Shared.Services
             DirectorySecurity dSecurity = dInfo.GetAccessControl();
             AuthorizationRuleCollection rules = dSecurity.GetAccessRules(true, true, typeof(NTAccount));
             var dUser = GetUserIdentity(UserName, password);
+            if (dUser == null) return false;
             _log.Write(" Got WindowsIdentity");
             WindowsPrincipal principal = new WindowsPrincipal(dUser);
             foreach (AuthorizationRule rule in rules)
