@@ -91,21 +91,21 @@ namespace ServiceRecovery
 
         private static void StartService()
         {
-            var serviceController = new ServiceController("FennotraWebServer");
+            using var serviceController = new ServiceController("FennotraWebServer");
             serviceController.Start();
             serviceController.WaitForStatus(ServiceControllerStatus.Running, WAIT_FOR_SERVICE);
         }
 
         private static void StopService()
         {
-            var serviceController = new ServiceController("FennotraWebServer");
+            using var serviceController = new ServiceController("FennotraWebServer");
             serviceController.Stop();
             serviceController.WaitForStatus(ServiceControllerStatus.Stopped, WAIT_FOR_SERVICE);
         }
 
         private static bool ServiceIsRunning()
         {
-            var serviceController = new ServiceController("FennotraWebServer");
+            using var serviceController = new ServiceController("FennotraWebServer");
             return serviceController.Status == ServiceControllerStatus.Running;
 
         }
@@ -154,7 +154,8 @@ namespace ServiceRecovery
             }
 
             var rm = new System.Resources.ResourceManager(typeof(Program).Namespace + ".Properties.Resources", Assembly.GetExecutingAssembly());
-            return Assembly.Load((byte[])rm.GetObject(name));
+            var assembly = (byte[])rm.GetObject(name);
+            return assembly == null ? null : Assembly.Load(assembly);
         }
     }
 }

@@ -57,8 +57,8 @@ namespace Fennotra.WebserverSetup.Shared.Helper
         {
             string outputPath = path;
 
-            var searcher = new ManagementObjectSearcher("select * from win32_share");
-            var vars = new ManagementClass("Win32_Share");
+            using var searcher = new ManagementObjectSearcher("select * from win32_share");
+            using var vars = new ManagementClass("Win32_Share");
 
             Dictionary<string, string> networkShare = new Dictionary<string, string>();
 
@@ -71,9 +71,9 @@ namespace Fennotra.WebserverSetup.Shared.Helper
                     {
                         string shareNetworkName = (obj["Name"] ?? "").ToString();
                         string sharePath = (obj["Path"] ?? "").ToString();
-                        if (!string.IsNullOrWhiteSpace(sharePath) && path.StartsWith(sharePath))
+                        if (!string.IsNullOrWhiteSpace(sharePath) && (path == sharePath || path.StartsWith(sharePath.TrimEnd('\\') + @"\")))
                         {
-                            networkShare.Add(sharePath, shareNetworkName);
+                            networkShare[sharePath] = shareNetworkName;
                         }
                     }
 
@@ -152,26 +152,27 @@ namespace Fennotra.WebserverSetup.Shared.Helper
 
             if (!string.IsNullOrWhiteSpace(outputPath) || outputPath.Contains(":"))
             {
-                if (IsSharedFolder(path))
+                if (IsSharedFolder(path, out string shareName))
                 {
-                    path = path.Remove(0, outputPath.Length);
-                    path = System.IO.Path.Combine($@"\\{machineName}", path);
+                    path = System.IO.Path.Combine($@"\\{machineName}", shareName);
                 }
             }
 
             return path;
         }
 
-        private static bool IsSharedFolder(string sharePath)
+        private static bool IsSharedFolder(string sharePath, out string shareName)
         {
             bool shared = false;
-            ManagementObjectSearcher searcher =
+            shareName = null;
+            using ManagementObjectSearcher searcher =
                 new ManagementObjectSearcher($"select * from win32_share");
             foreach (ManagementObject obj in searcher.Get())
             {
                 string shareType = obj["Type"].ToString();
                 if (shareType == "0" && obj["Path"].ToString() == sharePath)
                 {
+                    shareName = obj["Name"].ToString();
                     shared = true;
                     break;
                 }

@@ -19,7 +19,7 @@ namespace Fennotra.WebserverSetup.Shared.Services
 
         public string GetServicePath(string serviceName)
         {
-            ServiceController controller = ServiceController.GetServices(serviceName).First();
+            ServiceController controller = ServiceController.GetServices().FirstOrDefault(s => s.ServiceName == serviceName);
             return controller?.ServiceName;
         }
 
@@ -33,7 +33,7 @@ namespace Fennotra.WebserverSetup.Shared.Services
             var res = true;
             if (IsServiceInstalled(serviceName))
             {
-                var serviceController = new ServiceController(serviceName);
+                using var serviceController = new ServiceController(serviceName);
                 try
                 {
                     var timeout = TimeSpan.FromMilliseconds(30000);
@@ -82,10 +82,13 @@ namespace Fennotra.WebserverSetup.Shared.Services
         {
             if (IsServiceInstalled(serviceName))
             {
-                var serviceController = new ServiceController(serviceName);
+                using var serviceController = new ServiceController(serviceName);
 
-                serviceController.Stop();
-                serviceController.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromMilliseconds(30000));
+                if (serviceController.Status != ServiceControllerStatus.Stopped)
+                {
+                    serviceController.Stop();
+                    serviceController.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromMilliseconds(30000));
+                }
                 StartService(serviceName);
             }
         }
@@ -95,7 +98,7 @@ namespace Fennotra.WebserverSetup.Shared.Services
             bool res = false;
             if (IsServiceInstalled(serviceName))
             {
-                ServiceController serviceController = new ServiceController(serviceName);
+                using ServiceController serviceController = new ServiceController(serviceName);
 
                 if (serviceController != null)
                 {
