@@ -9,7 +9,15 @@ namespace Fennotra.WebserverSetup.Shared.DBRepository
 
         public DBConnectionFactory(string dbserver, string dbName, string userName, string password)
         {
-            _dmDataSource = "Data Source=" + dbserver + ";Initial Catalog=" + dbName + ";persist security info=True;user id=" + userName + ";password=" + password + ";MultipleActiveResultSets=True;";
+            _dmDataSource = new SqlConnectionStringBuilder
+            {
+                DataSource = dbserver,
+                InitialCatalog = dbName,
+                PersistSecurityInfo = true,
+                UserID = userName,
+                Password = password,
+                MultipleActiveResultSets = true
+            }.ConnectionString;
         }
 
         public SqlConnection GetSqlConnection()

@@ -124,7 +124,7 @@ namespace Fennotra.WebserverSetup.Shared.Services
                 CreateNoWindow = true,
                 WindowStyle = ProcessWindowStyle.Hidden
             };
-            Process.Start(startInfo);
+            Process.Start(startInfo)?.Dispose();
         }
 
         public string ReadAllText(string filePath)

@@ -50,7 +50,8 @@ namespace Fennotra.WebserverSetup.Shared.Services
                 if (smtpClient != null)
                 {
                     var sendFrom = string.IsNullOrEmpty(_setting.SendFrom) ? "noreplay@" + _setting.Host : _setting.SendFrom;
-                    var message = CreateEmailMessage(sendFrom, sendTo, subject, messageBody, true);
+                    using var client = smtpClient;
+                    using var message = CreateEmailMessage(sendFrom, sendTo, subject, messageBody, true);
 
                     _log.Write($"Sending email: Host = {smtpClient.Host}, port:{smtpClient.Port}, UserName: {_setting.UserName}, EnableSsl: {smtpClient.EnableSsl}");
                     smtpClient.Send(message);
@@ -70,9 +71,9 @@ namespace Fennotra.WebserverSetup.Shared.Services
 
         public void SendEmail(string mailsender, string sendTo, string subject, string mailbody, string senderHost, int senderPort, string username, string password, bool enableSsl = true)
         {
-            var msg = new MailMessage(mailsender,sendTo);
+            using var msg = new MailMessage(mailsender,sendTo);
 
-            var smtpClient = new SmtpClient();
+            using var smtpClient = new SmtpClient();
             smtpClient.Port = senderPort;
             smtpClient.DeliveryMethod = SmtpDeliveryMethod.Network;
 
@@ -116,7 +117,7 @@ namespace Fennotra.WebserverSetup.Shared.Services
                     var s = addr.Trim();
                     if (IsValidEmail(s))
                     {
-                        yield return addr;
+                        yield return s;
                     }
                 }
             }

@@ -59,10 +59,10 @@ namespace Fennotra.WebserverSetup.Shared.Services
                 using (var wc = new WebClient())
                 {
                     wc.Headers[HttpRequestHeader.ContentType] = "application/json";
-                    var buffer = Encoding.ASCII.GetBytes(_Request);
+                    var buffer = Encoding.UTF8.GetBytes(_Request);
                     var rbuffer = wc.UploadData(_URI, buffer);
                     var serializer = new JavaScriptSerializer();
-                    var json = Encoding.ASCII.GetString(rbuffer).Trim('"').Replace("\\\"", "\"");
+                    var json = Encoding.UTF8.GetString(rbuffer).Trim('"').Replace("\\\"", "\"");
                     var resultPairs = serializer.Deserialize<Dictionary<string, string>>(json);
                     res = new SortedDictionary<string, string>(resultPairs);
                 }
@@ -90,10 +90,10 @@ namespace Fennotra.WebserverSetup.Shared.Services
                 using (var wc = new WebClient())
                 {
                     wc.Headers[HttpRequestHeader.ContentType] = "application/json";
-                    var buffer = Encoding.ASCII.GetBytes(_Request);
+                    var buffer = Encoding.UTF8.GetBytes(_Request);
                     var rbuffer = await wc.UploadDataTaskAsync(_URI, buffer);
                     var serializer = new JavaScriptSerializer();
-                    var json = Encoding.ASCII.GetString(rbuffer).Trim('"').Replace("\\\"", "\"");
+                    var json = Encoding.UTF8.GetString(rbuffer).Trim('"').Replace("\\\"", "\"");
                     var resultPairs = serializer.Deserialize<Dictionary<string, string>>(json);
                     result = new SortedDictionary<string, string>(resultPairs);
                 }
@@ -130,7 +130,7 @@ namespace Fennotra.WebserverSetup.Shared.Services
                         SendToList = st.Any() ? st : null
                     };
 
-                    var buffer = Encoding.ASCII.GetBytes(this._serializer.Serialize(request));
+                    var buffer = Encoding.UTF8.GetBytes(this._serializer.Serialize(request));
                     await wc.UploadDataTaskAsync(notifyStringUri, buffer);
                 }
 
@@ -166,7 +166,7 @@ namespace Fennotra.WebserverSetup.Shared.Services
                         SecurityKey = password
                     };
 
-                    var buffer = Encoding.ASCII.GetBytes(this._serializer.Serialize(request));
+                    var buffer = Encoding.UTF8.GetBytes(this._serializer.Serialize(request));
                     wc.UploadData(jmsUri, buffer);
                     _log.Write("Updated windows account credential in hosting");
                 }
