@@ -162,36 +162,36 @@ namespace Fennotra.WebserverSetup.Shared.Services
                 {
                     _log.Write($"Moving files of '{package}' to Installation folder");
 
-                    var archiltecturePath = installationFolder;
+                    var architecturePath = installationFolder;
                     if (package.EndsWith(_hostingSystem.PathCombine("Packages", "Common")))
                     {
-                        archiltecturePath = _hostingSystem.PathCombine(VariableName.FennotraSoftwareDirectory, "Common");
+                        architecturePath = _hostingSystem.PathCombine(VariableName.FennotraSoftwareDirectory, "Common");
                         // Creating Common Folder
-                        if (!_hostingSystem.DirectoryExists(archiltecturePath))
+                        if (!_hostingSystem.DirectoryExists(architecturePath))
                         {
-                            _hostingSystem.CreateDirectory(archiltecturePath);
+                            _hostingSystem.CreateDirectory(architecturePath);
                         }
-                        _directoryFileAccessService.GrantDirAccess(archiltecturePath, FileSystemRights.ReadAndExecute);
+                        _directoryFileAccessService.GrantDirAccess(architecturePath, FileSystemRights.ReadAndExecute);
                     }
 
                     if (package.EndsWith(_hostingSystem.PathCombine("Packages", "FennotraTemplateRunnerUtility")))
                     {
                         _log.Write($"Moving {"FennotraTemplateRunnerUtility"}");
-                        archiltecturePath = _hostingSystem.PathCombine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Fennotra Software Applications", "TemplateRunnerUtility");
+                        architecturePath = _hostingSystem.PathCombine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Fennotra Software Applications", "TemplateRunnerUtility");
                         // Creating TRU Folder
-                        if (!_hostingSystem.DirectoryExists(archiltecturePath))
+                        if (!_hostingSystem.DirectoryExists(architecturePath))
                         {
-                            _hostingSystem.CreateDirectory(archiltecturePath);
+                            _hostingSystem.CreateDirectory(architecturePath);
                         }
-                        _directoryFileAccessService.GrantDirAccess(archiltecturePath, FileSystemRights.ReadAndExecute);
-                        CheckTemplateRunnerUtilityEnvVariable(archiltecturePath);
+                        _directoryFileAccessService.GrantDirAccess(architecturePath, FileSystemRights.ReadAndExecute);
+                        CheckTemplateRunnerUtilityEnvVariable(architecturePath);
                     }
 
                     var directories = Directory.GetDirectories(package);
 
                     foreach (string p in directories)
                     {
-                        string destFolder = _hostingSystem.PathCombine(archiltecturePath, Path.GetFileName(p));
+                        string destFolder = _hostingSystem.PathCombine(architecturePath, Path.GetFileName(p));
                         try
                         {
                             DirectoryInfo folder = new DirectoryInfo(p);
@@ -212,7 +212,7 @@ namespace Fennotra.WebserverSetup.Shared.Services
                     {
                         try
                         {
-                            var destFolder = _hostingSystem.PathCombine(archiltecturePath, Path.GetFileName(p));
+                            var destFolder = _hostingSystem.PathCombine(architecturePath, Path.GetFileName(p));
                             if (applyMove)
                             {
                                 MoveDirectory(p, destFolder);
@@ -245,7 +245,7 @@ namespace Fennotra.WebserverSetup.Shared.Services
                     foreach (string file in files)
                     {
                         string fileName = _hostingSystem.GetFileName(file);
-                        string destFile = _hostingSystem.PathCombine(archiltecturePath, fileName);
+                        string destFile = _hostingSystem.PathCombine(architecturePath, fileName);
                         try
                         {
                             _fileOperation.FileDelete(destFile);
@@ -279,7 +279,7 @@ namespace Fennotra.WebserverSetup.Shared.Services
                                     continue;
                                 }
 
-                                var destFile = _hostingSystem.PathCombine(archiltecturePath, fileName);
+                                var destFile = _hostingSystem.PathCombine(architecturePath, fileName);
                                 if (applyMove)
                                 {
                                     _fileOperation.FileMove(file, destFile);
@@ -296,7 +296,7 @@ namespace Fennotra.WebserverSetup.Shared.Services
                             {
                                 result = false;
                                 packageName = package;
-                                _log.Write($"*** Error moving file '{file}' from '{package}' to {archiltecturePath}");
+                                _log.Write($"*** Error moving file '{file}' from '{package}' to {architecturePath}");
                                 if (ex.Message != null)
                                 {
                                     _log.Write(ex.Message);

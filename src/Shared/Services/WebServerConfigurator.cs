@@ -25,7 +25,7 @@ namespace Fennotra.WebserverSetup.Shared.Services
             return string.IsNullOrEmpty(port) || Regex.IsMatch(port, @"^\d+$");
         }
 
-        public void DeleteUrlAcl(Hashtable SrvData, Action progressCallbac)
+        public void DeleteUrlAcl(Hashtable SrvData, Action progressCallback)
         {
             List<string> listOfCommands = new List<string>();
             string Http_Port = (string)SrvData["HttpPort"];
@@ -43,7 +43,7 @@ namespace Fennotra.WebserverSetup.Shared.Services
                 listOfCommands.Add(urlHTTPS);
             foreach (var command in listOfCommands)
             {
-                _hostCmdExecuter.Execute("netsh.exe", command, null, progressCallbac, progressCallbac, true);
+                _hostCmdExecuter.Execute("netsh.exe", command, null, progressCallback, progressCallback, true);
             }
         }
 

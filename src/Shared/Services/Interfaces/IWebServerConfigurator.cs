@@ -6,6 +6,6 @@ namespace Fennotra.WebserverSetup.Shared.Services.Interfaces
     public interface IWebServerConfigurator
     {
         void Configure(Hashtable SrvData, Action progressCallback);
-        void DeleteUrlAcl(Hashtable SrvData, Action progressCallbac);
+        void DeleteUrlAcl(Hashtable SrvData, Action progressCallback);
     }
 }
