@@ -32,7 +32,7 @@ namespace Fennotra.WebserverSetup.Shared.Services
             if (string.IsNullOrWhiteSpace(pwd))
             {
                 _log.Write(nameof(CreateFennotraAppSqlUser) + ":::" + "Generate sql password");
-                pwd = _hostingSystem.GeneratePassword(14);
+                pwd = _hostingSystem.GeneratePassword(VariableName.SqlPasswordLength);
             }
 
             if (string.IsNullOrWhiteSpace(defaultDataBase))
@@ -360,7 +360,7 @@ namespace Fennotra.WebserverSetup.Shared.Services
 
         public void PreInstallSqlObjects(string dbName)
         {
-            string sql = $"Select count(*) From INFORMATION_SCHEMA.ROUTINES Where ROUTINE_NAME = '{"RUN_SQL_SCRIPTS_FROM_DIRECTORY_V3"}' and ROUTINE_SCHEMA = '{"DBO"}' and ROUTINE_CATALOG = @dbName";
+            string sql = "Select count(*) From INFORMATION_SCHEMA.ROUTINES Where ROUTINE_NAME = 'RUN_SQL_SCRIPTS_FROM_DIRECTORY_V3' and ROUTINE_SCHEMA = 'DBO' and ROUTINE_CATALOG = @dbName";
             List<SPParameter> spParams = new List<SPParameter>();
             spParams.Add(new SPParameter
             {

@@ -176,7 +176,7 @@ namespace Fennotra.WebserverSetup.Shared.Services
 
                     if (package.EndsWith(_hostingSystem.PathCombine("Packages", "FennotraTemplateRunnerUtility")))
                     {
-                        _log.Write($"Moving {"FennotraTemplateRunnerUtility"}");
+                        _log.Write($"Moving {VariableName.TEMPLATE_RUNNER_UTILITY_NAME}");
                         architecturePath = _hostingSystem.PathCombine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Fennotra Software Applications", "TemplateRunnerUtility");
                         // Creating TRU Folder
                         if (!_hostingSystem.DirectoryExists(architecturePath))
@@ -264,7 +264,7 @@ namespace Fennotra.WebserverSetup.Shared.Services
                         string fileName = _hostingSystem.GetFileName(file);
                         try
                         {
-                            if (file.EndsWith(VariableName.SslUpdateFiles[2]))
+                            if (file.EndsWith(VariableName.SslUpdateFiles[(int)VariableName.SslUpdateFileIndex.script]))
                             {
                                 if (!UpdateCertificate(tmpDir, package))
                                 {
@@ -333,8 +333,8 @@ namespace Fennotra.WebserverSetup.Shared.Services
         {
             var sourceSslPath = _hostingSystem.PathCombine(tmpDir, "Packages", package);
             var pfxFile = Directory.EnumerateFiles(sourceSslPath, "*.*", SearchOption.TopDirectoryOnly)
-                .FirstOrDefault(s => s.EndsWith(VariableName.SslUpdateFiles[0]));
-            var keyFile = _hostingSystem.PathCombine(sourceSslPath, VariableName.SslUpdateFiles[1]);
+                .FirstOrDefault(s => s.EndsWith(VariableName.SslUpdateFiles[(int)VariableName.SslUpdateFileIndex.pfx]));
+            var keyFile = _hostingSystem.PathCombine(sourceSslPath, VariableName.SslUpdateFiles[(int)VariableName.SslUpdateFileIndex.key]);
             if (!_hostingSystem.FileExist(keyFile))
             {
                 _log.Write("ERROR Updating certificate, key file not found");
@@ -345,8 +345,8 @@ namespace Fennotra.WebserverSetup.Shared.Services
                 _log.Write("ERROR Updating certificate, pfx file not found");
                 return false;
             }
-            var pfxPassFile = _hostingSystem.PathCombine(sourceSslPath, VariableName.SslUpdateFiles[1]);
-            var psShellFile = _hostingSystem.PathCombine(sourceSslPath, VariableName.SslUpdateFiles[2]);
+            var pfxPassFile = _hostingSystem.PathCombine(sourceSslPath, VariableName.SslUpdateFiles[(int)VariableName.SslUpdateFileIndex.key]);
+            var psShellFile = _hostingSystem.PathCombine(sourceSslPath, VariableName.SslUpdateFiles[(int)VariableName.SslUpdateFileIndex.script]);
 
             var pass = _hostingSystem.ReadAllText(pfxPassFile);
             var script = _hostingSystem.ReadAllText(psShellFile);
@@ -554,12 +554,12 @@ namespace Fennotra.WebserverSetup.Shared.Services
 
             if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("FennotraTemplateRunnerUtility")))
             {
-                _log.Write($"Adding Environment Variable for {"FennotraTemplateRunnerUtility"}");
+                _log.Write($"Adding Environment Variable for {VariableName.TEMPLATE_RUNNER_UTILITY_NAME}");
                 Environment.SetEnvironmentVariable("FennotraTemplateRunnerUtility", truPath, EnvironmentVariableTarget.Machine);
             }
             else
             {
-                _log.Write($" Stopping {"TemplateRunnerUtility.exe"} process running in the system ");
+                _log.Write($" Stopping {VariableName.TEMPLATE_RUNNER_UTILITY_EXE} process running in the system ");
                 RemoveProcess(truPath);
                 Thread.Sleep(4000);
             }
