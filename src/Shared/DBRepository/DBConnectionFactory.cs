@@ -22,8 +22,7 @@ namespace Fennotra.WebserverSetup.Shared.DBRepository
 
         public SqlConnection GetSqlConnection()
         {
-            var connection = new SqlConnection(_dmDataSource);
-            return connection;
+            return new SqlConnection(_dmDataSource);
         }
     }
 }

@@ -39,7 +39,6 @@ namespace Fennotra.WebserverSetup.Shared.Helper
                     var getInfoResult = WNetGetConnection(originalPath.Substring(0, 2), rootSharedPathBuilder, ref rootSharedPathCapacity);
                     if (getInfoResult == 0)
                     {
-                        DirectoryInfo dir = new DirectoryInfo(originalPath);
                         string pathRoot = Path.GetPathRoot(originalPath);
                         string pathSuffix = Path.GetFullPath(originalPath).Substring(pathRoot.Length);
                         value = Path.Combine(rootSharedPathBuilder.ToString().TrimEnd(), pathSuffix);
@@ -58,7 +57,6 @@ namespace Fennotra.WebserverSetup.Shared.Helper
             string outputPath = path;
 
             using var searcher = new ManagementObjectSearcher("select * from win32_share");
-            using var vars = new ManagementClass("Win32_Share");
 
             Dictionary<string, string> networkShare = new Dictionary<string, string>();
 
@@ -123,7 +121,6 @@ namespace Fennotra.WebserverSetup.Shared.Helper
                     var getInfoResult = WNetGetConnection(originalPath.Substring(0, 2), rootSharedPathBuilder, ref rootSharedPathCapacity);
                     if (getInfoResult == 0)
                     {
-                        DirectoryInfo dir = new DirectoryInfo(originalPath);
                         string pathRoot = Path.GetPathRoot(originalPath);
                         string pathSuffix = Path.GetFullPath(originalPath).Substring(pathRoot.Length);
                         outputPath = Path.Combine(rootSharedPathBuilder.ToString().TrimEnd(), pathSuffix);

@@ -149,8 +149,7 @@ namespace Fennotra.WebserverSetup.Shared.Services
                     ParamName = "@databaseName",
                     Value = databaseName ?? string.Empty
                 });
-                int result = _wSDBRepositoryHandler.GetItem<int>(query, CommandType.Text, spParams.ToArray());
-                return result > 0;
+                return _wSDBRepositoryHandler.GetItem<int>(query, CommandType.Text, spParams.ToArray()) > 0;
             }
             catch (Exception ex)
             {
@@ -570,8 +569,7 @@ ELSE
                     Value = roleName ?? string.Empty
                 });
 
-                int returnValue = _wSDBRepositoryHandler.ExecuteNonQuery(sql, CommandType.Text, spParams.ToArray());
-                return returnValue > 0;
+                return _wSDBRepositoryHandler.ExecuteNonQuery(sql, CommandType.Text, spParams.ToArray()) > 0;
             }
             catch (Exception ex)
             {
@@ -597,12 +595,10 @@ ELSE
                         });
                     }
 
-                    int returnValue = _wSDBRepositoryHandler.ExecuteNonQuery(query, CommandType.Text, spParams.ToArray());
-                    return returnValue > 0;
+                    return _wSDBRepositoryHandler.ExecuteNonQuery(query, CommandType.Text, spParams.ToArray()) > 0;
                 }
 
-                int returnValue1 = _wSDBRepositoryHandler.ExecuteNonQuery(query, CommandType.Text);
-                return returnValue1 > 0;
+                return _wSDBRepositoryHandler.ExecuteNonQuery(query, CommandType.Text) > 0;
             }
             catch (Exception ex)
             {

@@ -63,7 +63,7 @@ namespace Fennotra.WebserverSetup.Shared.Services
             application.ServerApps = new List<AppModule>();
             application.ActionType = 1;
             string[] updateFiles = { "Update.exe", "Uninstall.exe" };
-            Array webServerFiles = new string[] {
+            string[] webServerFiles = {
                 "FennotraWebServer.dll",
                 "DMS.Server.dll",
                 "Fennotra.JCAM.FennotraDocument.Controller.dll",
@@ -468,7 +468,7 @@ namespace Fennotra.WebserverSetup.Shared.Services
             if (File.Exists(fileFullName))
             {
                 JavaScriptSerializer json_serializer = new JavaScriptSerializer();
-                dynamic json_data = new System.Dynamic.ExpandoObject(); ;
+                dynamic json_data;
 
                 using (var file = new StreamReader(fileFullName))
                 {

@@ -112,8 +112,7 @@ namespace Fennotra.WebserverSetup.Shared.Services
             }
             using (ctx)
             {
-                var result = ctx.ValidateCredentials(userName, password);
-                return result;
+                return ctx.ValidateCredentials(userName, password);
             }
         }
 
